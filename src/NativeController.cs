@@ -187,7 +187,7 @@ namespace VoiceChangerNative
         void BuildVoices()
         {
             voices.Clear();
-            foreach (VoiceModel item in voicesStore.List())
+            foreach (VoiceInfo item in voicesStore.List())
             {
                 // The "ai:" prefix forms the Id that favourites and SelectedVoice store, so
                 // changing it would orphan saved entries.
@@ -304,12 +304,12 @@ namespace VoiceChangerNative
                 {
                     HashSet<string> excludedInputNames = MicRenamer.ExcludedInputNames();
                     inputs.Clear(); outputs.Clear();
-                    foreach (AudioDevice input in AudioEndpoints.Inputs())
+                    foreach (DeviceInfo input in AudioEndpoints.Inputs())
                     {
                         if (excludedInputNames.Contains(input.Name)) continue;
                         inputs.Add(new DeviceInfo { Id = input.Id, Name = input.Name, Display = input.Display, IsVirtualOutput = false });
                     }
-                    foreach (AudioDevice output in AudioEndpoints.Outputs()) outputs.Add(new DeviceInfo { Id = output.Id, Name = output.Name, Display = output.Display, IsVirtualOutput = output.IsVirtualOutput });
+                    foreach (DeviceInfo output in AudioEndpoints.Outputs()) outputs.Add(new DeviceInfo { Id = output.Id, Name = output.Name, Display = output.Display, IsVirtualOutput = output.IsVirtualOutput });
                     // When no microphone is found, a placeholder with Id -1 and an empty Name is
                     // shown. Other code treats Id < 0 as "no real device".
                     view.InputBox.ItemsSource = inputs.Count == 0 ? new[] { new DeviceInfo { Id = -1, Name = "", Display = Localization.T("未连接麦克风", "No microphone connected") } } : inputs.ToArray();

@@ -454,7 +454,7 @@ namespace VoiceChangerNative {
         private static string FindRoot() {
             string current = AppDomain.CurrentDomain.BaseDirectory;
             if (File.Exists(Path.Combine(current, "vc-rs", "vc-rs.exe"))) return current;
-            var parent = Directory.GetParent(current);
+            var parent = Directory.GetParent(current.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             // Falls back to two folders up so a build output directory can find the engine in the
             // source tree; otherwise the base directory is used.
             if (parent != null && parent.Parent != null && File.Exists(Path.Combine(parent.Parent.FullName, "vc-rs", "vc-rs.exe"))) return parent.Parent.FullName;

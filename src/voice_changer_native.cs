@@ -272,4 +272,42 @@ namespace VoiceChangerNative {
             RecordButton.Content = buttonContent;
         }
     }
+
+    /// <summary>
+    /// The frame shared by the settings and clone dialogs: the same borderless, rounded look as
+    /// LoginView and SetupView.
+    /// </summary>
+    public static class DialogChrome {
+        /// <summary>
+        /// Fixed size, no resizing, no system frame and a transparent background so the dialog
+        /// surface's rounded corners and shadow show; centred on its owner.
+        /// </summary>
+        public static void ConfigureWindow(Window window, double width, double height, string title) {
+            window.Title = title;
+            window.Width = width; window.Height = height; window.MinWidth = width; window.MaxWidth = width; window.MinHeight = height; window.MaxHeight = height;
+            window.ResizeMode = ResizeMode.NoResize; window.WindowStyle = WindowStyle.None; window.AllowsTransparency = true; window.Background = Brushes.Transparent;
+            window.FontFamily = new FontFamily("Microsoft YaHei UI");
+            window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            window.ShowInTaskbar = false;
+        }
+
+        /// <summary>
+        /// Three columns: the icon badge, the title over the subtitle, and column 2 for the
+        /// caller's close button. Dragging the header moves the window.
+        /// </summary>
+        public static Grid Header(Window window, string icon, string title, string subtitle) {
+            Grid header = new Grid { Background = Brushes.Transparent };
+            header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(54) });
+            header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            header.Children.Add(new Border { Width = 42, Height = 42, CornerRadius = new CornerRadius(12), Background = NativeTheme.Pale, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center, Child = SvgIcons.Create(icon, 21, NativeTheme.Blue) });
+            StackPanel text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+            text.Children.Add(new TextBlock { Text = title, FontSize = 20, FontWeight = FontWeights.SemiBold, Foreground = NativeTheme.Ink });
+            text.Children.Add(new TextBlock { Text = subtitle, FontSize = 13, Foreground = NativeTheme.Muted, Margin = new Thickness(0, 3, 0, 0), TextTrimming = TextTrimming.CharacterEllipsis });
+            Grid.SetColumn(text, 1);
+            header.Children.Add(text);
+            header.MouseLeftButtonDown += (sender, args) => window.DragMove();
+            return header;
+        }
+    }
 }
