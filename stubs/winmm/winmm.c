@@ -38,23 +38,19 @@ static void copy_name(uint16_t *target, const char *name) {
 unsigned waveInGetNumDevs(void) { return 2; }
 unsigned waveOutGetNumDevs(void) { return 2; }
 
-unsigned waveInGetDevCapsW(uintptr_t id, wave_in_caps *caps, unsigned size) {
+/* The output caps begin with the input caps' fields, so one filler serves both. */
+static unsigned fill_caps(uintptr_t id, void *caps, unsigned size, size_t needed, const char *const *names, uint16_t channels) {
+    wave_in_caps *fields = caps;
     if (id >= 2) return BADDEVICEID;
-    if (caps == NULL || size < sizeof(wave_in_caps)) return INVALPARAM;
-    memset(caps, 0, sizeof(wave_in_caps));
-    caps->channels = 1;
-    copy_name(caps->name, inputs[id]);
+    if (caps == NULL || size < needed) return INVALPARAM;
+    memset(caps, 0, needed);
+    fields->channels = channels;
+    copy_name(fields->name, names[id]);
     return NOERROR;
 }
 
-unsigned waveOutGetDevCapsW(uintptr_t id, wave_out_caps *caps, unsigned size) {
-    if (id >= 2) return BADDEVICEID;
-    if (caps == NULL || size < sizeof(wave_out_caps)) return INVALPARAM;
-    memset(caps, 0, sizeof(wave_out_caps));
-    caps->channels = 2;
-    copy_name(caps->name, outputs[id]);
-    return NOERROR;
-}
+unsigned waveInGetDevCapsW(uintptr_t id, wave_in_caps *caps, unsigned size) { return fill_caps(id, caps, size, sizeof *caps, inputs, 1); }
+unsigned waveOutGetDevCapsW(uintptr_t id, wave_out_caps *caps, unsigned size) { return fill_caps(id, caps, size, sizeof *caps, outputs, 2); }
 
 unsigned waveInMessage(uintptr_t handle, unsigned message, uintptr_t first, uintptr_t second) {
     if ((uint32_t)handle != WAVE_MAPPER || message != DRVM_MAPPER_PREFERRED_GET) return NOTSUPPORTED;
