@@ -88,7 +88,6 @@ namespace VoiceChangerNative {
         /// False when MCI refuses to open or record.
         /// </summary>
         public static bool Start() {
-            if (IsRecording) return true;
             if (Mci("open new type waveaudio alias " + Alias) != 0) return false;
             if (Mci("record " + Alias) != 0) { Mci("close " + Alias); return false; }
             clock.Restart();

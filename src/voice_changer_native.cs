@@ -288,7 +288,6 @@ namespace VoiceChangerNative {
             window.ResizeMode = ResizeMode.NoResize; window.WindowStyle = WindowStyle.None; window.AllowsTransparency = true; window.Background = Brushes.Transparent;
             window.FontFamily = new FontFamily("Microsoft YaHei UI");
             window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            window.ShowInTaskbar = false;
         }
 
         /// <summary>
