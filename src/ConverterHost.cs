@@ -32,14 +32,15 @@ namespace VoiceChangerNative {
             try {
                 var info = new ProcessStartInfo(ExecutablePath, arguments) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
                 using (var tool = new Process { StartInfo = info }) {
-                    DataReceivedEventHandler keep = (sender, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) lock (info) last = e.Data.Trim(); };
+                    DataReceivedEventHandler keep = (sender, e) => { if (!string.IsNullOrWhiteSpace(e.Data)) last = e.Data.Trim(); };
                     tool.OutputDataReceived += keep;
                     tool.ErrorDataReceived += keep;
                     tool.Start();
                     tool.BeginOutputReadLine();
                     tool.BeginErrorReadLine();
+                    // Without a timeout this also waits until both streams have been read to the end.
                     tool.WaitForExit();
-                    lock (info) lastLine = last;
+                    lastLine = last;
                     return tool.ExitCode == 0;
                 }
             } catch (Exception error) {
