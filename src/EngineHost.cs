@@ -93,7 +93,7 @@ namespace VoiceChangerNative {
             }
         }
 
-        // Like the start failure below, this text is one that NativeController.Friendly recognises.
+        // Like the start failure in Start, this text is one that NativeController.Friendly recognises.
         private void RequireEngine() {
             if (!Available) throw new InvalidOperationException("引擎文件缺失：请完整保留 vc-rs 文件夹后重开。");
         }
