@@ -93,9 +93,10 @@ namespace VoiceChangerNative {
             }
         }
 
-        // Like the start failure in Start, this text is one that NativeController.Friendly recognises.
+        // Like the start failure in Start, the Chinese text is one that NativeController.Friendly
+        // recognises; the English one passes through it unchanged.
         private void RequireEngine() {
-            if (!Available) throw new InvalidOperationException("引擎文件缺失：请完整保留 vc-rs 文件夹后重开。");
+            if (!Available) throw new InvalidOperationException(Localization.T("引擎文件缺失：请完整保留 vc-rs 文件夹后重开。", "Voice engine files are missing. Keep the complete vc-rs folder, then reopen the app."));
         }
 
         private ProcessStartInfo StartInfo(string arguments) {

@@ -356,9 +356,8 @@ namespace VoiceChangerNative
             {
                 microphones.Clear();
                 foreach (VirtualMicrophoneInfo microphone in MicRenamer.ListCandidates()) microphones.Add(microphone);
-                // The "none found" text only replaces an empty message. Otherwise the current text
-                // is kept.
-                if (microphones.Count == 0 && microphoneNameError.Length == 0) microphoneNameError = Localization.T("未找到可改名的虚拟麦克风。", "No virtual microphone is available to rename.");
+                // A successful read starts from an empty message; with no cable it tells so.
+                microphoneNameError = microphones.Count == 0 ? Localization.T("未找到可改名的虚拟麦克风。", "No virtual microphone is available to rename.") : "";
             }
             catch (Exception) { microphones.Clear(); microphoneNameError = Localization.T("暂时无法读取虚拟麦克风，请刷新设备。", "Unable to read virtual microphones. Refresh devices and try again."); }
             // Keeps the async signature while the work above stays synchronous.
@@ -378,7 +377,7 @@ namespace VoiceChangerNative
             {
                 if (active)
                 {
-                    engine.Stop();
+                    engine.Stop(); running = false;
                     SetStatus(Localization.T("已停止。", "Stopped."), false);
                 }
                 else
@@ -443,7 +442,7 @@ namespace VoiceChangerNative
             // Invalidate any in-flight conversion before stopping the player. The
             // delayed file cleanup cannot race and delete an opened replacement.
             previewGeneration++;
-            player.Stop(); player.Close(); playing = false;
+            player.Stop(); player.Close(); playing = false; remotePreview = false;
             view.PreviewText.Text = Localization.T("听听效果", "Preview voice");
             if (previewFile != null)
             {
@@ -1039,7 +1038,7 @@ namespace VoiceChangerNative
             string text = error.Message ?? "";
             // Messages already written for the user pass through unchanged. The keyword checks
             // below run in order, so device wording wins over model wording.
-            if (text.Contains("引擎文件缺失") || text.Contains("请先选择") || text.Contains("播放设备")) return text;
+            if (text.Contains("引擎文件缺失") || text.Contains("请先选择") || text.Contains("播放设备") || text.StartsWith("Choose a", StringComparison.Ordinal)) return text;
             if (text.Contains("Rust 引擎启动失败")) return Localization.T("声音引擎启动失败，请检查麦克风连接后重试。", "The voice engine could not start. Check the microphone connection and try again.");
             if (Regex.IsMatch(text, "设备|device|麦克风|input", RegexOptions.IgnoreCase)) return Localization.T("麦克风暂时不可用，请重新连接后打开变声器。", "The microphone is unavailable. Reconnect it, then reopen Evtaria.");
             if (Regex.IsMatch(text, "模型|model|onnx", RegexOptions.IgnoreCase)) return Localization.T("这个声音的文件不完整，请检查安装或换一个声音。", "This voice has incomplete files. Check the installation or choose another voice.");

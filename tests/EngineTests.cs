@@ -43,6 +43,13 @@ namespace VoiceChangerNative.Tests {
             Assert.Contains("引擎文件缺失", error.Message);
             Assert.False(engine.IsRunning);
             engine.Stop();
+            // An English user is told in English, here by the preview.
+            Localization.Initialize(TestRoot.NewFolder());
+            Localization.SetLanguage("en");
+            try {
+                error = Assert.Throws<InvalidOperationException>(() => engine.ConvertWav("voice.onnx", "source.wav", "target.wav"));
+                Assert.StartsWith("Voice engine files are missing.", error.Message);
+            } finally { Localization.SetLanguage("zh"); }
         }
 
         [Fact]
