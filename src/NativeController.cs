@@ -420,8 +420,8 @@ namespace VoiceChangerNative
                 // throwing. The partial target file is then deleted on the UI side.
                 string error = await Task.Run(() => { try { engine.ConvertWav(onnx, source, target); return null; } catch (Exception exc) { return exc.Message; } });
                 // A stop, a newer preview or shutdown changed the generation while the conversion
-                // ran, so this result is discarded.
-                if (generation != previewGeneration || closing) return;
+                // ran, so this result and its file are discarded.
+                if (generation != previewGeneration || closing) { try { File.Delete(target); } catch (Exception) { } return; }
                 if (error != null) { try { File.Delete(target); } catch (Exception) { } throw new InvalidOperationException(Localization.T("试听生成失败，请再试一次。", "Preview generation failed. Please try again.")); }
                 previewFile = target;
                 player.Open(new Uri(target));
@@ -674,6 +674,7 @@ namespace VoiceChangerNative
         // file or folder) plus a name, then hands off to the clone pipeline.
         AddVoiceView cloneDialog; // the currently open clone dialog, else null
         Process cloneProcess; // the running converter host, else null
+        bool cloneCancelled; // the user cancelled the running clone
         string cloneSourcePath; // chosen WAV file or source folder
 
         internal AddVoiceView CreateAddVoiceDialog()
@@ -837,7 +838,7 @@ namespace VoiceChangerNative
                 StandardErrorEncoding = Encoding.UTF8,
             };
             var proc = new Process { StartInfo = psi, EnableRaisingEvents = true };
-            cloneProcess = proc;
+            cloneProcess = proc; cloneCancelled = false;
             // Both streams are parsed alike, because progress JSON may arrive on either one.
             proc.OutputDataReceived += (s, e) => HandleCloneLine(e.Data);
             proc.ErrorDataReceived += (s, e) => HandleCloneLine(e.Data);
@@ -861,7 +862,7 @@ namespace VoiceChangerNative
                     dialog.CloneProgressBar.Value = 100;
                     await RefreshAsync();
                 }
-                else
+                else if (!cloneCancelled)
                 {
                     dialog.CloneStageText.Text = code == 2
                         ? Localization.T("克隆失败：语音无效（请录 20 秒以上清晰语音）。", "Cloning failed: the voice is invalid. Record at least 20 seconds of clear speech.")
@@ -878,6 +879,7 @@ namespace VoiceChangerNative
                 // Reached with a live process only when an exception escaped between Start and
                 // exit. The process is killed so it does not outlive the dialog.
                 if (cloneProcess != null) { try { cloneProcess.Kill(); } catch (Exception) { } cloneProcess = null; }
+                proc.Dispose();
                 dialog.SetCloning(false);
             }
         }
@@ -944,6 +946,7 @@ namespace VoiceChangerNative
             Process p = cloneProcess;
             if (p == null) return;
             try { p.Kill(); } catch (Exception) { }
+            cloneCancelled = true;
             if (cloneDialog != null) cloneDialog.CloneStageText.Text = Localization.T("已取消克隆。", "Cloning cancelled.");
         }
 

@@ -172,9 +172,9 @@ namespace VoiceChangerNative
         private static void Save()
         {
             // SetLanguage can run before Initialize; this resolves a path first. Initialize also
-            // re-reads the file and overwrites language, so a language set before initialization
-            // is replaced by the stored one or the culture default before it is saved.
-            if (languagePath == null) Initialize(null);
+            // re-reads the file and overwrites language, so the requested language is put back
+            // before it is saved.
+            if (languagePath == null) { var requested = language; Initialize(null); language = requested; }
             var temp = languagePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
