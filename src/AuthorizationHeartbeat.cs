@@ -1,13 +1,3 @@
-using System.IO;
-using System.Net.Security;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Forms;
-using MessageBox = System.Windows.Forms.MessageBox;
-using Path = System.IO.Path;
-
 namespace VoiceChangerNative
 {
     /// <summary>

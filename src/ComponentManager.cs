@@ -1,10 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using System.Net.WebSockets;
 using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows;
 
 namespace VoiceChangerNative {
     // Validates and downloads the application components listed in the authenticated update manifest, which supplies each component's path, size, and SHA-256.

@@ -7,19 +7,12 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using WinForms = System.Windows.Forms;
 using MediaColor = System.Windows.Media.Color;
-using MediaBrush = System.Windows.Media.Brush;
-using MediaBrushes = System.Windows.Media.Brushes;
 using MediaPlayer = System.Windows.Media.MediaPlayer;
 using MediaSolidColorBrush = System.Windows.Media.SolidColorBrush;
-using MediaStretch = System.Windows.Media.Stretch;
-using MediaStreamGeometry = System.Windows.Media.StreamGeometry;
-using WpfPoint = System.Windows.Point;
-using WpfRect = System.Windows.Rect;
 
 namespace VoiceChangerNative
 {
