@@ -208,7 +208,7 @@ namespace VoiceChangerNative {
             return string.Equals(actual, file.Sha256, StringComparison.Ordinal);
         }
 
-        // Creates each destination directory under app_root and rejects reparse-point directories or files.
+        // Creates each destination directory under appRoot and rejects reparse-point directories or files.
         private void PrepareSafeDestination(ComponentFile file) {
             EnsureDirectoryNotReparse(appRoot);
             string current = Path.GetDirectoryName(file.Destination); string root = appRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);

@@ -804,10 +804,10 @@ namespace VoiceChangerNative
                 dialog.CloneStageText.Text = Localization.T("语音不可用，请重新录制或选择。", "The voice source is unavailable. Record or choose it again.");
                 return;
             }
-            string sourceRoot = Path.Combine(appRoot, "models", cleanName);
+            string outDir = Path.Combine(appRoot, "models", cleanName);
             // A name is rejected only if its folder exists and is non-empty. An empty leftover
             // folder is reused.
-            if (Directory.Exists(sourceRoot) && Directory.GetFileSystemEntries(sourceRoot).Length > 0)
+            if (Directory.Exists(outDir) && Directory.GetFileSystemEntries(outDir).Length > 0)
             {
                 dialog.CloneStageText.Text = Localization.T("已存在同名声音：", "A voice with this name already exists: ") + cleanName + Localization.T("，请换个名字。", ". Choose a different name.");
                 return;
@@ -817,7 +817,6 @@ namespace VoiceChangerNative
             dialog.CloneDetailText.Text = "";
             dialog.CloneProgressBar.Value = 0;
 
-            string outDir = sourceRoot;
             string argsLine = "--clone " + QuoteArgument(source) + " --name " + QuoteArgument(cleanName.Replace("\"", "")) + " --steps 300 --out-dir " + QuoteArgument(outDir);
             var psi = new ProcessStartInfo
             {

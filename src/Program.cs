@@ -73,8 +73,7 @@ namespace VoiceChangerNative {
                         login.SetStatus(Localization.T("正在登录…", "Signing in…"), false); login.SetBusy(true);
                         try {
                             candidate = new AuthClient(config.Server, config.DevLocal);
-                            Action authenticate = () => candidate.Login(username, password);
-                            await Task.Run(authenticate);
+                            await Task.Run(() => candidate.Login(username, password));
                             // The request finishes off the UI thread; if the user closed the
                             // dialog meanwhile, the result is dropped rather than written to a
                             // closed window.
@@ -93,7 +92,7 @@ namespace VoiceChangerNative {
                         login.SetStatus(Localization.T("正在提交注册…", "Submitting registration…"), false); login.SetBusy(true);
                         // Registration never yields a session; the candidate is cleared so that
                         // closing the dialog afterwards does not cancel anything.
-                        try { candidate = new AuthClient(config.Server, config.DevLocal); Action register = () => candidate.Register(username, password); await Task.Run(register); if (loginClosed) return; candidate = null; login.ShowRegistrationSubmitted(); login.SetBusy(false); }
+                        try { candidate = new AuthClient(config.Server, config.DevLocal); await Task.Run(() => candidate.Register(username, password)); if (loginClosed) return; candidate = null; login.ShowRegistrationSubmitted(); login.SetBusy(false); }
                         catch (Exception error) { if (loginClosed) return; candidate = null; login.SetStatus(error.Message, true); login.SetBusy(false); }
                     };
                     login.ShowDialog();
@@ -149,8 +148,7 @@ namespace VoiceChangerNative {
                     // compares against the live values to tell whether the session changed
                     // meanwhile.
                     int heartbeatGeneration = sessionGeneration; var activeAuth = auth; heartbeatPending = true;
-                    Func<AuthorizationHeartbeat> probe = () => activeAuth.Heartbeat();
-                    var heartbeat = await Task.Run(probe);
+                    var heartbeat = await Task.Run(() => activeAuth.Heartbeat());
                     heartbeatPending = false;
                     // Only an explicit Rejected ends the session; any other heartbeat result keeps
                     // it running until the next tick.
@@ -182,7 +180,7 @@ namespace VoiceChangerNative {
                             RenderOwnContent(view, output);
                         }
                         var values = new Dictionary<string, object> {
-                            {"threeDigit",true},{"compact",false},{"width",(double)view.Width},{"height",(double)view.Height},
+                            {"threeDigit",true},{"compact",false},{"width",view.Width},{"height",view.Height},
                             {"fixed",view.ResizeMode==ResizeMode.NoResize},{"inputs",controller.AvailableInputCount},
                             {"ready",controller.IsReady},{"startEnabled",view.StartButton.IsEnabled},
                             {"sampleEnabled",view.PreviewButton.IsEnabled},{"voice",view.CurrentName.Text}
@@ -234,8 +232,7 @@ namespace VoiceChangerNative {
                 try {
                     string username = login.UserBox.Text.Trim(), password = login.PasswordBox.Password;
                     candidate = new AuthClient(config.Server, config.DevLocal);
-                    Action authenticate = () => candidate.Login(username, password);
-                    await Task.Run(authenticate);
+                    await Task.Run(() => candidate.Login(username, password));
                     if (loginClosed) return;
                     accepted = candidate; config.User = username; config.SavePassword(login.RememberBox.IsChecked == true ? password : ""); config.Save(); login.Close();
                 }
@@ -313,7 +310,7 @@ namespace VoiceChangerNative {
             return path;
         }
         private static int AuthTest(string server, string user, string password, string reportPath) {
-            var report = new JavaScriptSerializer();
+            var serializer = new JavaScriptSerializer();
             var result = new Dictionary<string, object>();
             try {
                 var auth = new AuthClient(server, true);
@@ -355,7 +352,7 @@ namespace VoiceChangerNative {
                 result["login"] = false;
                 result["error"] = error.ToString();
             }
-            File.WriteAllText(reportPath, report.Serialize(result), new UTF8Encoding(false));
+            File.WriteAllText(reportPath, serializer.Serialize(result), new UTF8Encoding(false));
             return result.ContainsKey("error") ? 1 : 0;
         }
         private static int RunElevatedRename(string[] args) {

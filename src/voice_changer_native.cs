@@ -99,8 +99,7 @@ namespace VoiceChangerNative {
             RenameStatus.TextTrimming = TextTrimming.CharacterEllipsis;
             content.Children.Add(RenameStatus);
             // The button is built here but added to the footer, not to content. Its alignment is
-            // set again at line 98 to the right side, and that later value is the one that
-            // applies.
+            // set again below to the right side, and that later value is the one that applies.
             ResetNameButton = NativeTheme.SecondaryButton("refresh", Localization.T("恢复默认", "Reset"), 112, 34);
             ResetNameButton.HorizontalAlignment = HorizontalAlignment.Left;
             ResetNameButton.Margin = new Thickness(0);
